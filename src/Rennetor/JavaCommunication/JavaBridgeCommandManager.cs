@@ -88,8 +88,7 @@ namespace Rennetor.JavaCommunication
                     throw new CsException("#" + msg, e);
                 } else
                 {
-                    // Rethrowing this way resets the exception's stack trace.
-                    throw e;
+                    throw;
                 }
             }
 
@@ -192,14 +191,17 @@ namespace Rennetor.JavaCommunication
 
                     //Read message from java;
                     int messageSize = br.ReadInt32();
-                    // ReadBytes returns fewer bytes than requested if the pipe ends early, and a
-                    // partial message is then passed on as if complete.
+                    // ReadBytes returns fewer bytes than requested if the pipe ends early.
                     byte[] data = br.ReadBytes(messageSize);
+                    if (data.Length < messageSize)
+                        throw new EndOfStreamException();
                     CommandManager.DataReceived(data);
                 }
                 catch (Exception e) {
                     // Any read failure is reported and the loop continues, so a broken pipe waits
                     // for a new connection instead of ending the thread.
+                    if (pipeServer.IsConnected)
+                        pipeServer.Disconnect();
                     CommandManager.ReceiveExceptionOccurred(e);
                 }
             }
