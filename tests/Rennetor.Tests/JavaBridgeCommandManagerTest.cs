@@ -89,7 +89,7 @@ namespace Rennetor.Tests
         }
 
         [Theory]
-        [InlineData("No licence", "No licence")]
+        [InlineData("Out of memory", "Out of memory")]
         [InlineData(null, "")]
         public void RefusedOrBrokenStartFailsAndUnblocksTheClient(string initAnswer, string initFailMsg)
         {
