@@ -19,7 +19,7 @@ namespace Rennetor.Tests
         {
             public readonly BlockingCollection<string> Calls = new BlockingCollection<string>();
 
-            public void HandleAnswer(string answer) { Calls.Add(answer); }
+            public void HandleAnswer(string answer) { Calls.Add(answer); if (answer == "fail") throw new Exception(); }
             public void BlockClient() { Calls.Add("block"); }
             public void UnblockClient() { Calls.Add("unblock"); }
             public void HandleCommunicationError(Exception e) { Calls.Add("error"); }
@@ -72,8 +72,9 @@ namespace Rennetor.Tests
             Assert.Equal(new[] { "-Xmx1g", "-Dcs.tmpdir=" + Path.GetTempPath() }, jvmArgs);
             Assert.True(manager.IsConnected);
             manager.SendCommand("mesh");
+            manager.SendCommand("fail");
             manager.SendCommand("lös");
-            Assert.Equal(new[] { "block", "unblock", "mesh", "lös" }, first.Take(4));
+            Assert.Equal(new[] { "block", "unblock", "mesh", "fail", "error", "lös" }, first.Take(6));
 
             Client second = new Client();
             JavaBridgeCommandManager later = second.Connect(new List<string>());

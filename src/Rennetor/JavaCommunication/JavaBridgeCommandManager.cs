@@ -200,7 +200,7 @@ namespace Rennetor.JavaCommunication
                 catch (Exception e) {
                     // Any read failure is reported and the loop continues, so a broken pipe waits
                     // for a new connection instead of ending the thread.
-                    if (pipeServer.IsConnected)
+                    if (e is EndOfStreamException)
                         pipeServer.Disconnect();
                     CommandManager.ReceiveExceptionOccurred(e);
                 }
